@@ -90,16 +90,16 @@ namespace OBSController
                             {
                                 var failDurationSeconds = (DateTime.Now - overallStartTime).TotalSeconds;
                                 await logger.LogApiCall(
-                                    service: "openai",
+                                    apiName: "openai",
                                     operation: "embed",
                                     status: "error",
-                                    tokens: totalTokens,
-                                    chars: 0,
-                                    maxCostUSD: 0,
+                                    inputTokens: totalTokens,
+                                    outputTokens: 0,
+                                    audioDurationMinutes: 0,
                                     durationSeconds: (decimal)failDurationSeconds,
-                                    actualCostUSD: 0,
+                                    costEur: 0,
                                     errorMessage: $"{response.StatusCode}: {error}",
-                                    additionalInfo: new
+                                    metadata: new
                                     {
                                         model = "text-embedding-3-small",
                                         chunksProcessed = totalChunks,
@@ -180,16 +180,16 @@ namespace OBSController
                         var totalCost = ApiUsageLogger.CalculateOpenAICost(totalTokens);
                         
                         await logger.LogApiCall(
-                            service: "openai",
+                            apiName: "openai",
                             operation: "embed",
                             status: "success",
-                            tokens: totalTokens,
-                            chars: 0,
-                            maxCostUSD: 0,
+                            inputTokens: totalTokens,
+                            outputTokens: 0,
+                            audioDurationMinutes: 0,
                             durationSeconds: (decimal)durationSeconds,
-                            actualCostUSD: totalCost,
+                            costEur: totalCost,
                             errorMessage: null,
-                            additionalInfo: new
+                            metadata: new
                             {
                                 model = "text-embedding-3-small",
                                 chunksProcessed = totalChunks,
@@ -216,16 +216,16 @@ namespace OBSController
                     {
                         var exceptionDurationSeconds = (DateTime.Now - overallStartTime).TotalSeconds;
                         await logger.LogApiCall(
-                            service: "openai",
+                            apiName: "openai",
                             operation: "embed",
                             status: "error",
-                            tokens: totalTokens,
-                            chars: 0,
-                            maxCostUSD: 0,
+                            inputTokens: totalTokens,
+                            outputTokens: 0,
+                            audioDurationMinutes: 0,
                             durationSeconds: (decimal)exceptionDurationSeconds,
-                            actualCostUSD: 0,
+                            costEur: 0,
                             errorMessage: ex.Message,
-                            additionalInfo: new
+                            metadata: new
                             {
                                 model = "text-embedding-3-small",
                                 chunksProcessed = totalChunks,

@@ -1,0 +1,156 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace OBSController
+{
+    /// <summary>
+    /// Création de compte : nom, prénom, email et mot de passe, puis code de vérification
+    /// envoyé par email (Verify2FAForm en mode inscription)
+    /// </summary>
+    public class RegisterForm : Form
+    {
+        private TextBox txtNom;
+        private TextBox txtPrenom;
+        private TextBox txtEmail;
+        private TextBox txtPassword;
+        private TextBox txtConfirm;
+        private Button btnRegister;
+        private Button btnCancel;
+
+        public ApiClient.UserData UserData { get; private set; }
+        public string Password { get; private set; }
+
+        public RegisterForm()
+        {
+            InitializeComponent();
+        }
+
+        private void InitializeComponent()
+        {
+            this.Text = "cydania - créer un compte";
+            this.Size = new Size(400, 440);
+            this.StartPosition = FormStartPosition.CenterScreen;
+            this.FormBorderStyle = FormBorderStyle.FixedDialog;
+            this.MaximizeBox = false;
+            this.MinimizeBox = false;
+            this.BackColor = Color.White;
+
+            txtNom = AddField("nom :", 20, false);
+            txtPrenom = AddField("prénom :", 75, false);
+            txtEmail = AddField("adresse email :", 130, false);
+            txtPassword = AddField("mot de passe :", 185, true);
+            txtConfirm = AddField("confirmer le mot de passe :", 240, true);
+
+            btnRegister = new Button
+            {
+                Text = "Créer mon compte",
+                Location = new Point(30, 305),
+                Size = new Size(340, 35),
+                Font = new Font("Segoe UI", 10, FontStyle.Bold),
+                BackColor = Color.FromArgb(26, 35, 126),
+                ForeColor = Color.White,
+                FlatStyle = FlatStyle.Flat
+            };
+            btnRegister.FlatAppearance.BorderSize = 0;
+            btnRegister.Click += BtnRegister_Click;
+
+            btnCancel = new Button
+            {
+                Text = "Annuler",
+                Location = new Point(30, 350),
+                Size = new Size(340, 30),
+                Font = new Font("Segoe UI", 9),
+                FlatStyle = FlatStyle.Flat,
+                DialogResult = DialogResult.Cancel
+            };
+
+            this.Controls.Add(btnRegister);
+            this.Controls.Add(btnCancel);
+            this.AcceptButton = btnRegister;
+            this.CancelButton = btnCancel;
+        }
+
+        private TextBox AddField(string label, int y, bool password)
+        {
+            this.Controls.Add(new Label
+            {
+                Text = label,
+                Location = new Point(30, y),
+                Size = new Size(340, 20)
+            });
+            var textBox = new TextBox
+            {
+                Location = new Point(30, y + 22),
+                Size = new Size(340, 25),
+                Font = new Font("Segoe UI", 10),
+                UseSystemPasswordChar = password
+            };
+            this.Controls.Add(textBox);
+            return textBox;
+        }
+
+        private async void BtnRegister_Click(object? sender, EventArgs e)
+        {
+            string nom = txtNom.Text.Trim();
+            string prenom = txtPrenom.Text.Trim();
+            string email = txtEmail.Text.Trim();
+            string password = txtPassword.Text;
+
+            if (string.IsNullOrEmpty(nom) || string.IsNullOrEmpty(prenom) ||
+                string.IsNullOrEmpty(email) || string.IsNullOrEmpty(password))
+            {
+                MessageBox.Show("Veuillez remplir tous les champs.", "Erreur",
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+
+            if (!email.Contains("@"))
+            {
+                MessageBox.Show("Veuillez saisir une adresse email valide.", "Erreur",
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+
+            if (password != txtConfirm.Text)
+            {
+                MessageBox.Show("Les mots de passe ne correspondent pas.", "Erreur",
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+
+            btnRegister.Enabled = false;
+            btnRegister.Text = "création en cours...";
+
+            try
+            {
+                var response = await ApiClient.RegisterAsync(email, password, nom, prenom);
+                if (!response.success)
+                {
+                    MessageBox.Show(response.error ?? "Erreur lors de la création du compte", "Erreur",
+                        MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
+
+                var form2FA = new Verify2FAForm(email, password, true);
+                if (form2FA.ShowDialog() == DialogResult.OK)
+                {
+                    UserData = form2FA.UserData;
+                    Password = password;
+                    this.DialogResult = DialogResult.OK;
+                    this.Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Erreur : " + ex.Message, "Erreur",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
+                btnRegister.Enabled = true;
+                btnRegister.Text = "Créer mon compte";
+            }
+        }
+    }
+}
