@@ -25,6 +25,7 @@ namespace OBSWebsocketDotNet
         public void Connect(string url, string password)
         {
             var ws = new ClientWebSocket();
+            ws.Options.AddSubProtocol("obswebsocket.json");
             try
             {
                 ws.ConnectAsync(new Uri(url), CancellationToken.None).Wait(TimeSpan.FromSeconds(10));
