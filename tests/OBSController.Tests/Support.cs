@@ -26,10 +26,21 @@ public static class Priv
 
     public static void Set(object target, string name, object value)
     {
-        var type = target.GetType();
+        var type = target as Type ?? target.GetType();
+        var instance = target is Type ? null : target;
         var field = type.GetField(name, All);
-        if (field != null) field.SetValue(target, value);
-        else type.GetProperty(name, All).SetValue(target, value);
+        if (field != null) field.SetValue(instance, value);
+        else type.GetProperty(name, All).SetValue(instance, value);
+    }
+
+    /// <summary>Types into a text box of a form.</summary>
+    public static void Type(Form form, string box, string text) => Get<TextBox>(form, box).Text = text;
+
+    /// <summary>Clicks a button of a form once the current message is handled.</summary>
+    public static void Click(Form form, string button)
+    {
+        var b = Get<Button>(form, button);
+        form.BeginInvoke(new Action(b.PerformClick));
     }
 
     public static object Call(object target, string name, params object[] args)
@@ -63,20 +74,47 @@ public static class Stubs
     public static string Code(string email) =>
         Regex.Matches(Outbox(), Regex.Escape(email) + @" \| [^|]+ \| code : (\d{6})").Cast<Match>().Last().Groups[1].Value;
 
+    /// <summary>An account made through the program's own API client.</summary>
+    public static string NewAccount(string password = "motdepasse1", string nom = "Martin", string prenom = "Claire")
+    {
+        string email = NewEmail("compte");
+        Assert.True(ApiClient.RegisterAsync(email, password, nom, prenom).GetAwaiter().GetResult().success);
+        Assert.True(ApiClient.VerifyRegisterAsync(email, Code(email)).GetAwaiter().GetResult().success);
+        return email;
+    }
+
     public static string NewEmail(string who) => $"{who}.{Guid.NewGuid():N}".Substring(0, who.Length + 9) + "@test.example";
 
     /// <summary>An account made through the program's own API client, saved as "remember me" does.</summary>
     public static string Account(string password = "motdepasse1", string nom = "Martin", string prenom = "Claire")
     {
-        string email = NewEmail("compte");
-        Assert.True(ApiClient.RegisterAsync(email, password, nom, prenom).GetAwaiter().GetResult().success);
-        var user = ApiClient.VerifyRegisterAsync(email, Code(email)).GetAwaiter().GetResult().user;
+        string email = NewAccount(password, nom, prenom);
+        var user = ApiClient.CheckAuthAsync(email, password).GetAwaiter().GetResult().user;
         SecureStorage.SaveCredentials(new SecureStorage.UserCredentials
         {
             Email = email, Password = password, Nom = nom, Prenom = prenom, Statut = user.statut,
             ExpirationDate = DateTime.Parse(user.expiration_date), LastLoginDate = DateTime.Now, ApiToken = user.api_token
         });
         return email;
+    }
+
+    /// <summary>Answers the sign-in dialogs: LoginForm, then the e-mailed code.</summary>
+    public static bool SignIn(Form f, string email, string password)
+    {
+        if (f is LoginForm)
+        {
+            Priv.Type(f, "txtEmail", email);
+            Priv.Type(f, "txtPassword", password);
+            Priv.Click(f, "btnLogin");
+            return true;
+        }
+        if (f is Verify2FAForm)
+        {
+            Priv.Type(f, "txtCode", Code(email));
+            Priv.Click(f, "btnVerify");
+            return true;
+        }
+        return false;
     }
 
     /// <summary>Signs in silently from the saved credentials, as the program does.</summary>
@@ -97,4 +135,35 @@ public static class Stubs
         try { return client.SendRequest(request, data); }
         finally { client.Disconnect(); }
     }
+}
+
+/// <summary>The program's main form, made and shown on the UI thread as Program.Main does.</summary>
+public static class App
+{
+    /// <summary>ffmpeg.exe beside the test assembly: the process here is the test host.</summary>
+    public static MainForm Create() => Ui.Run(() =>
+    {
+        var form = new MainForm();
+        Priv.Set(form, "ffmpegPath", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg.exe"));
+        return Task.FromResult(form);
+    });
+
+    public static MainForm Start()
+    {
+        var form = Create();
+        Ui.Run(async () =>
+        {
+            form.Show();
+            await Ui.Until(() => Priv.Get<RecordingIndicator>(form, "recordingIndicator") != null, what: "démarrage");
+        });
+        return form;
+    }
+
+    public static void Quit(MainForm form)
+    {
+        if (!form.IsDisposed)
+            Ui.Do(() => Priv.Handler(form, "OnExit"), f => Ui.IsMessage(f, "Voulez-vous vraiment quitter") && Ui.Reply(f, DialogResult.Yes));
+    }
+
+    public static string BaseDirectory => Path.GetFullPath(@"c:\cydania");
 }

@@ -18,6 +18,9 @@ public static class Ui
     private static void EnsureThread()
     {
         if (host != null && !host.IsDisposed) return;
+        // The program runs from the stand-ins' run folder, as stubs/start.sh runs it
+        Directory.CreateDirectory(Path.Combine(Stubs.State, "run"));
+        Environment.CurrentDirectory = Path.Combine(Stubs.State, "run");
         var ready = new ManualResetEvent(false);
         var thread = new Thread(() =>
         {
@@ -81,22 +84,22 @@ public static class Ui
     }
 
     private static readonly HashSet<Form> handled = new HashSet<Form>();
+    private static readonly HashSet<Form> logged = new HashSet<Form>();
 
     private static void AnswerDialogs()
     {
         foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
         {
             if (!form.Modal || handled.Contains(form) || !form.Visible) continue;
-            if (form.GetType().Name == "MessageBoxForm")
-                Seen.Add(form.Text + ": " + MessageText(form));
-            else
-                Seen.Add(form.GetType().Name);
+            if (logged.Add(form))
+                Seen.Add(form.GetType().Name == "MessageBoxForm" ? form.Text + ": " + MessageText(form) : form.GetType().Name);
             handled.Add(form);
             bool done = answer?.Invoke(form) ?? false;
             if (!done)
                 handled.Remove(form);
         }
         handled.RemoveWhere(f => f.IsDisposed || !f.Visible);
+        logged.RemoveWhere(f => f.IsDisposed);
     }
 
     public static bool IsMessage(Form form, string contains) =>
