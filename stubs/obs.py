@@ -115,6 +115,9 @@ class Obs:
         self.scene(d["sceneName"])
         self.current = d["sceneName"]
 
+    def rq_GetVideoSettings(self, d):
+        return dict(self.video)
+
     def rq_SetVideoSettings(self, d):
         if self.record:
             raise Failure(500, "Video settings cannot be changed while an output is active.")

@@ -606,16 +606,22 @@ class Handler(BaseHTTPRequestHandler):
 
     def failure(self, host, path):
         for rule in DB["fail"]:
-            if rule["host"] == host and path.endswith(rule["path"]) and rule["count"] != 0:
+            if rule["host"] == host and rule["path"] in path and rule["count"] != 0:
                 rule["count"] -= 1
                 return rule["status"]
         return None
 
     def dispatch(self, method, host, path, query, raw):
         failing = self.failure(host, path)
+        if failing and failing < 0:  # the request is served, then its answer is lost
+            self.route_inner(method, host, path, query, raw)
+            failing = -failing
         if failing:
             return failing, {"success": False, "error": "panne simulée"} if failing < 500 else \
                 "<html><body><h1>%d</h1>bad gateway</body></html>" % failing
+        return self.route_inner(method, host, path, query, raw)
+
+    def route_inner(self, method, host, path, query, raw):
         bearer = (self.headers.get("Authorization") or "").split(" ", 1)[-1]
         if host == "www.cydania.example":
             if path.startswith("/_stand-in/"):
@@ -647,7 +653,8 @@ class Handler(BaseHTTPRequestHandler):
                     data["version"] = DB["version"]
                 return 200, data
             if path == "/download/cydania-setup.exe":
-                return 200, f"installeur cydania {DB['version'] or ''} (stand-in)\n".encode()
+                with open(os.path.join(STATE, "cydania-setup.exe"), "rb") as f:
+                    return 200, f.read()
         elif host == "api.anthropic.com" and path == "/v1/messages":
             if self.headers.get("x-api-key") != DB["keys"]["AnthropicApiKey"]:
                 return 401, {"type": "error", "error": {"type": "authentication_error", "message": "invalid x-api-key"}}
@@ -695,6 +702,7 @@ def control(name, query):
     elif name == "fail":
         DB["fail"] = [r for r in DB["fail"] if r["count"] != 0]
         if query.get("path"):
+            # status < 0: the request is served, then answered with -status
             DB["fail"].append({"host": query["host"], "path": query["path"], "status": int(query["status"]),
                                "count": int(query.get("count", -1))})
         else:

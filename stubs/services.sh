@@ -2,7 +2,8 @@
 # Starts (start) or stops (stop) the stand-in servers: stubs/server.py on 127.0.0.1:443 and the
 # OBS Studio stand-in, run by a copy of python3 named obs64, on localhost:4455. Logs and pids go
 # to STUBS_STATE. Before OBS starts, its obs-websocket config is written as the program's
-# StartOBS writes it, when there is none.
+# StartOBS writes it, when there is none. STUBS_STATE/bin goes on the program's PATH after
+# stubs/bin.
 here=$(cd "$(dirname "$0")" && pwd)
 state=${STUBS_STATE:-/tmp/cydania-stubs}
 mkdir -p "$state/bin"
@@ -32,6 +33,13 @@ case "$1" in
       printf '%s' '{"server_enabled":true,"server_port":4455,"auth_required":true,"server_password":"OBS_WEBSOCKET_PASSWORD","alerts_enabled":false,"first_load":false}' > "$config/config.json"
     fi
     cp /usr/bin/python3 "$state/bin/obs64"
+    mcs -nologo -out:"$state/cydania-setup.exe" "$here/installer.cs" >/dev/null
+    # Mono 6.8 never hands a URL to xdg-open (UseShellExecute), but it does look the URL up as a
+    # program on PATH: each URL the program opens leads there to the xdg-open stand-in.
+    grep -ho 'FileName = "https://[^"]*"' "$here/../src/"*.cs | cut -d'"' -f2 | while read -r url; do
+      mkdir -p "$(dirname "$state/bin/$url")"
+      ln -sf "$here/bin/xdg-open" "$state/bin/$url"
+    done
     /usr/bin/python3 "$here/server.py" >> "$state/server.log" 2>&1 &
     echo $! > "$state/server.pid"
     "$state/bin/obs64" "$here/obs.py" >> "$state/obs.log" 2>&1 &

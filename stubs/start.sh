@@ -32,7 +32,7 @@ if command -v trayer >/dev/null; then
   started+=($!)
 fi
 
-export PATH=$here/bin:$PATH
+export PATH=$here/bin:$STUBS_STATE/bin:$PATH
 mkdir -p "$STUBS_STATE/run"
 cd "$STUBS_STATE/run"
 mono "$out/Program.exe" "$@"

@@ -12,17 +12,18 @@ namespace OBSController.Tests;
 public static class Ui
 {
     private static Form host;
+    private static Thread thread;
     private static Func<Form, bool> answer;
     public static readonly List<string> Seen = new List<string>();
 
     private static void EnsureThread()
     {
-        if (host != null && !host.IsDisposed) return;
+        if (host != null && !host.IsDisposed && thread.IsAlive) return;
         // The program runs from the stand-ins' run folder, as stubs/start.sh runs it
         Directory.CreateDirectory(Path.Combine(Stubs.State, "run"));
         Environment.CurrentDirectory = Path.Combine(Stubs.State, "run");
         var ready = new ManualResetEvent(false);
-        var thread = new Thread(() =>
+        thread = new Thread(() =>
         {
             host = new Form { ShowInTaskbar = false };
             _ = host.Handle;
@@ -42,6 +43,7 @@ public static class Ui
     public static T Run<T>(Func<Task<T>> body, Func<Form, bool> onDialog = null, int timeoutSeconds = 240)
     {
         EnsureThread();
+        Seen.Clear();
         answer = onDialog;
         var done = new TaskCompletionSource<T>();
         host.BeginInvoke(new Action(async () =>
