@@ -311,8 +311,9 @@ namespace OBSController
                 // 🔹 Vérifier l'authentification lors du chargement des formations
                 if (AuthenticationHelper.CurrentUser == null)
                 {
-                    // When no user is set, authentication is tried without a login form. The email
-                    // header below needs CurrentUser.
+                    // When no user is set, saved credentials are checked without a login form on
+                    // refusal; with none saved, the login form opens. The email header below needs
+                    // CurrentUser.
                     if (!AuthenticationHelper.EnsureAuthenticated(showLoginForm: false))
                     {
                         MessageBox.Show(

@@ -298,10 +298,14 @@ def server_api(handler, name, raw, query):
         if entry is None:
             return 404, {"success": False, "error": "transcript inconnu"}
         path = os.path.join(STATE, "sync", str(entry["id"]), "chunks.jsonl")
+        stored = set(entry.setdefault("indexes", []))
         with open(path, "a", encoding="utf-8") as f:
             for chunk in data["chunks"]:
-                f.write(json.dumps(chunk, ensure_ascii=False) + "\n")
-        entry["chunks"] += len(data["chunks"])
+                if chunk["chunk_index"] not in stored:  # a batch sent again replaces nothing
+                    stored.add(chunk["chunk_index"])
+                    f.write(json.dumps(chunk, ensure_ascii=False) + "\n")
+        entry["indexes"] = sorted(stored)
+        entry["chunks"] = len(stored)
         return 200, {"success": True, "received": len(data["chunks"])}
     if name == "sync_status":
         entry = DB["transcripts"].get(str(query.get("transcript_id")))
@@ -329,7 +333,7 @@ def key_terms(text, count):
 
 def parse_chunks(prompt):
     chunks = []
-    for m in re.finditer(r"^## CHUNK (\d+) \[(\d+):(\d+)\]([^\n]*)\n(.*?)(?=^## CHUNK |\n# |\Z)", prompt, re.S | re.M):
+    for m in re.finditer(r"^## CHUNK (\d+) \[(\d+):(\d+)\]([^\n]*)\n(.*?)(?=^##? |\Z)", prompt, re.S | re.M):
         marker = m.group(4)
         chunks.append({"index": int(m.group(1)), "seconds": int(m.group(2)) * 60 + int(m.group(3)),
                        "text": m.group(5).strip(),

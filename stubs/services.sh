@@ -10,7 +10,11 @@ mkdir -p "$state/bin"
 
 stop() {
   for name in server obs; do
-    [ -f "$state/$name.pid" ] && kill "$(cat "$state/$name.pid")" 2>/dev/null
+    if [ -f "$state/$name.pid" ]; then
+      pid=$(cat "$state/$name.pid")
+      kill "$pid" 2>/dev/null
+      for _ in $(seq 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
+    fi
     rm -f "$state/$name.pid"
   done
   return 0
@@ -27,6 +31,11 @@ wait_port() {
 case "$1" in
   start)
     stop
+    for port in 443 4455; do
+      if (echo > "/dev/tcp/127.0.0.1/$port") 2>/dev/null; then
+        echo "port $port already in use: stop the stand-ins of another STUBS_STATE first" >&2; exit 1
+      fi
+    done
     config=${XDG_CONFIG_HOME:-$HOME/.config}/obs-studio/plugin_config/obs-websocket
     if [ ! -f "$config/config.json" ]; then
       mkdir -p "$config"

@@ -239,8 +239,9 @@ public class AccountTests
         Assert.All(rules, r => Assert.Contains("program=" + Application.ExecutablePath, r));
 
         // --setup-firewall adds the rules and ends without the main form
+        int mainForms = Application.OpenForms.OfType<MainForm>().Count();
         Ui.Do(() => Priv.Call(typeof(FirewallHelper).Assembly.GetType("OBSController.Program"), "Main", (object)new[] { "--setup-firewall" }));
         Assert.Equal(added + 4, Count("advfirewall firewall add rule"));
-        Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is MainForm);
+        Assert.Equal(mainForms, Application.OpenForms.OfType<MainForm>().Count());
     }
 }

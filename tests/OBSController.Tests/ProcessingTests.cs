@@ -16,7 +16,7 @@ public class ProcessingTests
 
     private static void Run(string file, string args)
     {
-        var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardError = true });
+        var p = System.Diagnostics.Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardError = true });
         string err = p.StandardError.ReadToEnd();
         p.WaitForExit();
         Assert.True(p.ExitCode == 0, file + " : " + err);
@@ -286,16 +286,19 @@ public class ProcessingTests
         try
         {
             // a 502 on the first batch is retried
+            Stubs.Control("fail");
             Stubs.Control("fail", "host=cydania.example&path=sync_chunks.php&status=502&count=1");
             int id = client.SyncAnalysisResults(Analysis(60)).GetAwaiter().GetResult();
             Assert.Equal(60, (int)Stubs.Db()["transcripts"][id.ToString()]["chunks"]);
 
             // every answer lost although the chunks were stored: sync_status settles it
-            Stubs.Control("fail", "host=cydania.example&path=sync_chunks.php&status=-502&count=6");
-            id = client.SyncAnalysisResults(Analysis(60)).GetAwaiter().GetResult();
-            Assert.True((int)Stubs.Db()["transcripts"][id.ToString()]["chunks"] >= 60);
+            Stubs.Control("fail");
+            Stubs.Control("fail", "host=cydania.example&path=sync_chunks.php&status=-502&count=3");
+            id = client.SyncAnalysisResults(Analysis(40)).GetAwaiter().GetResult();
+            Assert.Equal(40, (int)Stubs.Db()["transcripts"][id.ToString()]["chunks"]);
 
             // refused and not stored: the error stays
+            Stubs.Control("fail");
             Stubs.Control("fail", "host=cydania.example&path=sync_chunks.php&status=400&count=1");
             var ex = Assert.ThrowsAny<Exception>(() => client.SyncAnalysisResults(Analysis(10)).GetAwaiter().GetResult());
             Assert.Contains("erreur serveur (BadRequest)", ex.Message);

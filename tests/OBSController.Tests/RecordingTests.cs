@@ -246,7 +246,7 @@ public class RecordingTests
             Ui.Run(async () =>
             {
                 Priv.Handler(main, "OnStartRecording");
-                await Ui.Until(() => Priv.Get<bool>(main, "isRecording"), what: "enregistrement");
+                await Ui.Until(() => tray.Text.StartsWith("cydania - enregistrement"), what: "enregistrement");
             });
             Ui.Do(() => Priv.Handler(main, "OnExit"), f => Ui.IsMessage(f, "Un enregistrement est en cours") && Ui.Reply(f, DialogResult.No));
             Assert.False(main.IsDisposed);

@@ -22,12 +22,49 @@ public class StartTests
             Assert.Equal(RecordingIndicator.State.Stopped, Priv.Get<RecordingIndicator.State>(indicator, "state"));
             Assert.NotNull(Priv.Get<ApiConfig>(main, "apiConfig"));
             Assert.True(File.Exists(Priv.Get<string>(main, "ffmpegPath")));
-            Ui.Run(() => Ui.Until(() => File.Exists(Path.Combine(App.BaseDirectory, ".firstlaunch-done")), what: "bulle de premier lancement " + Environment.CurrentDirectory + " " + tray.BalloonTipTitle + " " + Directory.Exists(App.BaseDirectory)));
+            Ui.Run(() => Ui.Until(() => File.Exists(Path.Combine(App.BaseDirectory, ".firstlaunch-done")), what: "bulle de premier lancement"));
             Assert.Equal("cydania est prêt", tray.BalloonTipTitle);
         }
         finally
         {
             App.Quit(main);
+        }
+    }
+
+    [Fact]
+    public void UpdateCheckIsQuietWhenCurrentAndInstallsANewerOne()
+    {
+        string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "cydania", "update_check.log");
+        Stubs.Control("set_version");
+        Ui.Run(() => UpdateChecker.CheckForUpdateAsync(null));
+        Assert.EndsWith("déjà à jour — aucune notification", File.ReadAllLines(log).Last());
+        Assert.Empty(Ui.Seen);
+
+        Stubs.Control("set_version", "version=1.1.0");
+        string offer = null;
+        int installs = Stubs.Calls().Split('\n').Count(l => l.StartsWith("installer"));
+        try
+        {
+            Ui.Run(async () =>
+            {
+                _ = UpdateChecker.CheckForUpdateAsync(null);
+                await Ui.Until(() => offer != null, what: "proposition de mise à jour");
+            }, f =>
+            {
+                if (!Ui.IsMessage(f, "Une mise à jour est disponible : v1.1.0")) return false;
+                offer = Ui.MessageText(f);
+                return Ui.Reply(f, DialogResult.Yes);
+            });
+            Assert.Contains("- upload plus rapide", offer);
+            var end = DateTime.Now.AddSeconds(30);
+            while (Stubs.Calls().Split('\n').Count(l => l.StartsWith("installer")) == installs && DateTime.Now < end)
+                Thread.Sleep(200);
+            Assert.True(Stubs.Calls().Split('\n').Count(l => l.StartsWith("installer")) > installs, "l'installeur n'a pas été lancé");
+            Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "cydania-setup.exe")));
+        }
+        finally
+        {
+            Stubs.Control("set_version");
         }
     }
 }

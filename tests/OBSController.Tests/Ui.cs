@@ -54,7 +54,15 @@ public static class Ui
         try
         {
             if (!done.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds)))
+            {
+                // unwind the dialogs left open, so that the next tests start clean
+                host.Invoke(new Action(() =>
+                {
+                    foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                        form.DialogResult = DialogResult.Cancel;
+                }));
                 throw new TimeoutException("UI step did not end; dialogs seen: " + string.Join(" | ", Seen));
+            }
             return done.Task.Result;
         }
         catch (AggregateException ex)
