@@ -23,7 +23,11 @@ public class AccountTests
             }
             if (Ui.IsMessage(f, "Tentatives restantes : 2"))
             {
-                verify.BeginInvoke(new Action(() => Stubs.SignIn(verify, email, "motdepasse1")));
+                verify.BeginInvoke(new Action(async () =>
+                {
+                    await Ui.Until(() => Priv.Get<Button>(verify, "btnVerify").Enabled, what: "bouton Vérifier");
+                    Stubs.SignIn(verify, email, "motdepasse1");
+                }));
                 return Ui.Reply(f, DialogResult.OK);
             }
             return Stubs.SignIn(f, email, "motdepasse1");

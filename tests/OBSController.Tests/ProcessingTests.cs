@@ -47,8 +47,8 @@ public class ProcessingTests
 
     private static int Transcripts() => ((JObject)Stubs.Db()["transcripts"]).Count;
 
-    private static Task Process(MainForm main, string file, int jour, string mode, bool notify = false) =>
-        (Task)Priv.Call(main, "ProcessVideoAnalysis", file, jour, false, notify, mode);
+    private static Task Process(MainForm main, string file, int jour, string mode, bool shutdown = false) =>
+        (Task)Priv.Call(main, "ProcessVideoAnalysis", file, jour, shutdown, false, mode);
 
     private static bool Confirm(Form f) => Ui.IsMessage(f, "Lancer le traitement ?") && Ui.Reply(f, DialogResult.Yes);
 
@@ -120,7 +120,9 @@ public class ProcessingTests
         var main = App.Start();
         try
         {
-            Ui.Run(() => Process(main, audio, 151, "audio"), Confirm);
+            Ui.Run(() => Process(main, audio, 151, "audio", shutdown: true), Confirm);
+            for (int i = 0; i < 50 && !Stubs.Calls().Contains("shutdown /s /t 30"); i++) Thread.Sleep(200);
+            Assert.Contains("shutdown /s /t 30", Stubs.Calls());
             var stored = (JObject)LastTranscript(out var chunks)["stored"];
             Assert.Equal("audio", (string)stored["recording_type"]);
             Assert.Equal(151, (int)stored["jour_formation_id"]);

@@ -41,6 +41,7 @@ public class StartTests
         Assert.Empty(Ui.Seen);
 
         Stubs.Control("set_version", "version=1.1.0");
+        Ui.ExitRequested = false;
         string offer = null;
         int installs = Stubs.Calls().Split('\n').Count(l => l.StartsWith("installer"));
         try
@@ -61,6 +62,7 @@ public class StartTests
                 Thread.Sleep(200);
             Assert.True(Stubs.Calls().Split('\n').Count(l => l.StartsWith("installer")) > installs, "l'installeur n'a pas été lancé");
             Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "cydania-setup.exe")));
+            Assert.True(Ui.ExitRequested);
         }
         finally
         {

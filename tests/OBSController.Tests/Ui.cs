@@ -15,6 +15,7 @@ public static class Ui
     private static Thread thread;
     private static Func<Form, bool> answer;
     public static readonly List<string> Seen = new List<string>();
+    public static bool ExitRequested;
 
     private static void EnsureThread()
     {
@@ -25,8 +26,18 @@ public static class Ui
         var ready = new ManualResetEvent(false);
         thread = new Thread(() =>
         {
-            host = new Form { ShowInTaskbar = false };
-            _ = host.Handle;
+            host = new Form
+            {
+                ShowInTaskbar = false, FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual,
+                Location = new System.Drawing.Point(-2000, -2000), Size = new System.Drawing.Size(1, 1)
+            };
+            host.Show();
+            // Application.Exit (the update job) is seen here and refused, so the loop goes on
+            host.FormClosing += (s, e) =>
+            {
+                if (e.CloseReason == CloseReason.ApplicationExitCall) ExitRequested = true;
+                e.Cancel = true;
+            };
             var timer = new System.Windows.Forms.Timer { Interval = 150 };
             timer.Tick += (s, e) => AnswerDialogs();
             timer.Start();
