@@ -122,7 +122,7 @@ public class AccountTests
             f.BeginInvoke(new Action(f.Close));
             return true;
         });
-        Assert.Contains("xdg-open https://cydania.example/mot_de_passe_oublie.php", Stubs.Calls());
+        Stubs.Called("xdg-open https://cydania.example/mot_de_passe_oublie.php");
     }
 
     [Fact]
@@ -190,7 +190,11 @@ public class AccountTests
         File.WriteAllText(file, "journal du problème");
         bool emptyRefused = false;
         var main = App.Create();
-        Ui.Do(() => Priv.Handler(main, "OnFeedback"), f =>
+        Ui.Run(async () =>
+        {
+            Priv.Handler(main, "OnFeedback");
+            await Ui.Until(() => Ui.Seen.Any(m => m.Contains("Votre message a bien été envoyé")), what: "envoi");
+        }, f =>
         {
             if (f is FeedbackForm feedback)
             {

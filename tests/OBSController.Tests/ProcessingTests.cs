@@ -121,8 +121,7 @@ public class ProcessingTests
         try
         {
             Ui.Run(() => Process(main, audio, 151, "audio", shutdown: true), Confirm);
-            for (int i = 0; i < 50 && !Stubs.Calls().Contains("shutdown /s /t 30"); i++) Thread.Sleep(200);
-            Assert.Contains("shutdown /s /t 30", Stubs.Calls());
+            Stubs.Called("shutdown /s /t 30");
             var stored = (JObject)LastTranscript(out var chunks)["stored"];
             Assert.Equal("audio", (string)stored["recording_type"]);
             Assert.Equal(151, (int)stored["jour_formation_id"]);
@@ -149,7 +148,7 @@ public class ProcessingTests
                 f => Ui.IsMessage(f, "Abonnement requis") && Ui.Reply(f, DialogResult.Yes));
             Assert.Equal(before, Transcripts());
             Assert.Equal(usage, Stubs.Db()["usage"].Count());
-            Assert.Contains("xdg-open https://cydania.example/abonnement.php", Stubs.Calls());
+            Stubs.Called("xdg-open https://cydania.example/abonnement.php");
         }
         finally
         {

@@ -68,6 +68,13 @@ public static class Stubs
 
     public static string Outbox() => File.Exists(Path.Combine(State, "outbox.txt")) ? File.ReadAllText(Path.Combine(State, "outbox.txt")) : "";
 
+    /// <summary>Waits for a stand-in command to have been asked this.</summary>
+    public static void Called(string line)
+    {
+        for (int i = 0; i < 50 && !Calls().Contains(line); i++) Thread.Sleep(200);
+        Assert.Contains(line, Calls());
+    }
+
     public static string Calls() => File.Exists(Path.Combine(State, "calls.log")) ? File.ReadAllText(Path.Combine(State, "calls.log")) : "";
 
     /// <summary>Last code e-mailed to this address.</summary>
@@ -151,10 +158,14 @@ public static class App
     public static MainForm Start()
     {
         var form = Create();
+        string setupLog = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "obs-setup.log");
+        var started = DateTime.Now.AddSeconds(-1);
         Ui.Run(async () =>
         {
             form.Show();
             await Ui.Until(() => Priv.Get<RecordingIndicator>(form, "recordingIndicator") != null, what: "démarrage");
+            // as a user would, wait for the capture set-up the connection to OBS starts
+            await Ui.Until(() => File.Exists(setupLog) && File.GetLastWriteTime(setupLog) >= started, what: "configuration d'OBS");
         });
         return form;
     }
