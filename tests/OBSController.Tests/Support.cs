@@ -159,9 +159,11 @@ public static class App
     {
         var form = Create();
         string setupLog = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "obs-setup.log");
-        var started = DateTime.Now.AddSeconds(-1);
+        DateTime started = DateTime.MinValue;
         Ui.Run(async () =>
         {
+            // its own set-up writes the log two seconds at least after the connection
+            started = DateTime.Now.AddSeconds(1.5);
             form.Show();
             await Ui.Until(() => Priv.Get<RecordingIndicator>(form, "recordingIndicator") != null, what: "démarrage");
             // as a user would, wait for the capture set-up the connection to OBS starts
