@@ -13,7 +13,7 @@ routed by the Host header (the host names are mapped to 127.0.0.1 by stubs/setup
   api.mistral.ai        same, in Voxtral's verbose_json shape
   s3.eu-central-003.backblazeb2.com   B2's S3 API: objects stored to STATE/b2, served back
 
-Control paths for tests only, under /_stand-in/ on www.cydania.example: mark_paid, set_provider,
+Control paths for tests only, under /_stand-in/ on www.cydania.example: mark_paid, expire, set_provider,
 set_version, fail. Debian's python3 standard library only.
 """
 import base64, datetime, email.parser, email.policy, gzip, hashlib, json, math, os, random
