@@ -16,6 +16,7 @@ public static class Ui
     private static Func<Form, bool> answer;
     public static readonly List<string> Seen = new List<string>();
     public static bool ExitRequested;
+    private static Exception handlerError;
 
     private static void EnsureThread()
     {
@@ -55,6 +56,7 @@ public static class Ui
     {
         EnsureThread();
         Seen.Clear();
+        handlerError = null;
         answer = onDialog;
         var done = new TaskCompletionSource<T>();
         host.BeginInvoke(new Action(async () =>
@@ -74,6 +76,7 @@ public static class Ui
                 }));
                 throw new TimeoutException("UI step did not end; dialogs seen: " + string.Join(" | ", Seen));
             }
+            if (handlerError != null) ExceptionDispatchInfo.Capture(handlerError).Throw();
             return done.Task.Result;
         }
         catch (AggregateException ex)
@@ -115,7 +118,18 @@ public static class Ui
             if (logged.Add(form))
                 Seen.Add(form.GetType().Name == "MessageBoxForm" ? form.Text + ": " + MessageText(form) : form.GetType().Name);
             handled.Add(form);
-            bool done = answer?.Invoke(form) ?? false;
+            bool done;
+            try
+            {
+                done = answer?.Invoke(form) ?? false;
+            }
+            catch (Exception ex)
+            {
+                // the dialog is closed so that the program goes on; the test fails with the error
+                handlerError ??= ex;
+                form.DialogResult = DialogResult.Cancel;
+                done = true;
+            }
             if (!done)
                 handled.Remove(form);
         }
