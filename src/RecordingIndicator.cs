@@ -62,7 +62,7 @@ namespace OBSController
 
             btnStart = CreateButton("▶", 160, "Démarrer l'enregistrement");
             btnStart.Click += (s, e) => StartClicked?.Invoke(this, EventArgs.Empty);
-            btnPauseResume = CreateButton("⏸", 194, "Mettre en pause / reprendre");
+            btnPauseResume = CreateButton("❚❚", 194, "Mettre en pause / reprendre");
             btnPauseResume.Click += (s, e) => PauseResumeClicked?.Invoke(this, EventArgs.Empty);
             btnStop = CreateButton("■", 228, "Arrêter l'enregistrement");
             btnStop.Click += (s, e) => StopClicked?.Invoke(this, EventArgs.Empty);
@@ -181,7 +181,7 @@ namespace OBSController
                 case State.Recording:
                     BackColor = RecordingColor;
                     lblStatus.Text = $"● REC {elapsed:hh\\:mm\\:ss}";
-                    btnPauseResume.Text = "⏸";
+                    btnPauseResume.Text = "❚❚";
                     break;
                 case State.Paused:
                     BackColor = PausedColor;
@@ -191,7 +191,7 @@ namespace OBSController
                 default:
                     BackColor = StoppedColor;
                     lblStatus.Text = "● à l'arrêt";
-                    btnPauseResume.Text = "⏸";
+                    btnPauseResume.Text = "❚❚";
                     break;
             }
             btnStart.Enabled = state == State.Stopped;
