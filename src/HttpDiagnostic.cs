@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.IO.Compression;
 using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 
 namespace OBSController
@@ -47,7 +44,7 @@ namespace OBSController
 
                 results.Add(await RunTest(client, "envoi JSON compressé (gzip)", false, () =>
                 {
-                    var content = new ByteArrayContent(Gzip("{\"diagnostic\":true,\"client\":\"cydania-desktop\"}"));
+                    var content = new ByteArrayContent(ServerSyncClient.CompressGzip("{\"diagnostic\":true,\"client\":\"cydania-desktop\"}"));
                     content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
                     content.Headers.Add("X-Compressed-Json", "gzip");
                     return WithToken(new HttpRequestMessage(HttpMethod.Post, url + "/ping.php") { Content = content }, apiToken);
@@ -90,17 +87,6 @@ namespace OBSController
             }
             result.DurationMs = sw.ElapsedMilliseconds;
             return result;
-        }
-
-        private static byte[] Gzip(string text)
-        {
-            byte[] data = Encoding.UTF8.GetBytes(text);
-            using (var output = new MemoryStream())
-            {
-                using (var gzip = new GZipStream(output, CompressionLevel.Optimal))
-                    gzip.Write(data, 0, data.Length);
-                return output.ToArray();
-            }
         }
     }
 }

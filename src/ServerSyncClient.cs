@@ -377,7 +377,7 @@ namespace OBSController
         /// <summary>
         /// Compresser une chaîne en gzip et retourner les bytes compressés
         /// </summary>
-        private byte[] CompressGzip(string data)
+        internal static byte[] CompressGzip(string data)
         {
             byte[] dataBytes = Encoding.UTF8.GetBytes(data);
             
