@@ -206,17 +206,19 @@ def desktop_api(name, body, query):
     return None
 
 
-def send_feedback(handler, raw, query):
-    ctype = handler.headers.get("Content-Type", "")
+def form_parts(handler, raw):
+    """(name, filename, data) of each part of a multipart/form-data body."""
     msg = email.parser.BytesParser(policy=email.policy.HTTP).parsebytes(
-        b"Content-Type: " + ctype.encode() + b"\r\n\r\n" + raw)
+        b"Content-Type: " + handler.headers.get("Content-Type", "").encode() + b"\r\n\r\n" + raw)
+    return [(part.get_param("name", header="content-disposition"), part.get_filename(),
+             part.get_payload(decode=True) or b"") for part in msg.iter_parts()]
+
+
+def send_feedback(handler, raw, query):
     message, files = "", []
     folder = os.path.join(STATE, "feedback", str(len(DB["feedback"]) + 1))
     os.makedirs(folder, exist_ok=True)
-    for part in msg.iter_parts():
-        name = part.get_param("name", header="content-disposition")
-        filename = part.get_filename()
-        data = part.get_payload(decode=True) or b""
+    for name, filename, data in form_parts(handler, raw):
         if filename:
             filename = os.path.basename(filename)
             with open(os.path.join(folder, filename), "wb") as f:
@@ -457,14 +459,12 @@ def deepgram(raw):
 
 
 def voxtral(handler, raw):
-    msg = email.parser.BytesParser(policy=email.policy.HTTP).parsebytes(
-        b"Content-Type: " + handler.headers.get("Content-Type", "").encode() + b"\r\n\r\n" + raw)
     fields, audio = {}, None
-    for part in msg.iter_parts():
-        if part.get_filename():
-            audio = part.get_payload(decode=True)
+    for name, filename, data in form_parts(handler, raw):
+        if filename:
+            audio = data
         else:
-            fields[part.get_param("name", header="content-disposition")] = part.get_payload(decode=True).decode()
+            fields[name] = data.decode()
     if audio is None:
         return 400, {"object": "error", "message": "file manquant"}
     duration, utterances = recognize(audio)
