@@ -216,7 +216,7 @@ namespace OBSController
                 }
 
                 // Vérification 2FA
-                var form2FA = new Verify2FAForm(email, password, false);
+                using var form2FA = new Verify2FAForm(email, password, false);
                 // A successful password check alone never signs in: UserData is only set when the
                 // second-factor dialog returns OK, otherwise the form stays open with nothing
                 // saved.
@@ -278,7 +278,7 @@ namespace OBSController
 
         private void BtnRegister_Click(object? sender, EventArgs e)
         {
-            var registerForm = new RegisterForm();
+            using var registerForm = new RegisterForm();
             if (registerForm.ShowDialog() == DialogResult.OK)
             {
                 // A completed sign-up skips the second-factor dialog and always saves the account,

@@ -1714,7 +1714,7 @@ namespace OBSController
                                 config.ServerApiToken
                             );
 
-                            var diagForm = new DiagnosticForm(results);
+                            using var diagForm = new DiagnosticForm(results);
                             diagForm.ShowDialog();
                         }
                         catch (Exception diagEx)
@@ -1853,7 +1853,7 @@ namespace OBSController
             }
 
             // Ouvrir le formulaire de changement de mot de passe
-            var changePasswordForm = new ChangePasswordForm(user.email);
+            using var changePasswordForm = new ChangePasswordForm(user.email);
             changePasswordForm.ShowDialog();
         }
 

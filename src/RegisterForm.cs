@@ -132,7 +132,7 @@ namespace OBSController
                     return;
                 }
 
-                var form2FA = new Verify2FAForm(email, password, true);
+                using var form2FA = new Verify2FAForm(email, password, true);
                 if (form2FA.ShowDialog() == DialogResult.OK)
                 {
                     UserData = form2FA.UserData;

@@ -34,6 +34,7 @@ public class AccountTests
         });
 
         Assert.Equal(email, AuthenticationHelper.CurrentUser.email);
+        Assert.True(verify.IsDisposed, "Verify2FAForm fermé sans être libéré");
         var saved = SecureStorage.LoadCredentials();
         Assert.Equal(email, saved.Email);
         Assert.Equal("motdepasse1", saved.Password);
@@ -81,9 +82,11 @@ public class AccountTests
         AuthenticationHelper.Logout();
         string email = Stubs.NewEmail("inscrit");
         bool mismatchShown = false;
+        var dialogs = new List<Form>();
 
         Ui.Do(() => Assert.True(AuthenticationHelper.EnsureAuthenticated(false)), f =>
         {
+            if (f.GetType().Name != "MessageBoxForm") dialogs.Add(f);
             if (f is LoginForm) { Priv.Click(f, "btnRegister"); return true; }
             if (f is RegisterForm)
             {
@@ -109,6 +112,10 @@ public class AccountTests
         Assert.Equal(email, AuthenticationHelper.CurrentUser.email);
         Assert.Equal("T", AuthenticationHelper.CurrentUser.statut);
         Assert.Equal("secret-123", SecureStorage.LoadCredentials().Password);
+        // a closed dialog left undisposed is finalized later and, under Mono, lays out its owner's
+        // already finalized fonts on the finalizer thread, which ends the program
+        Assert.Equal(new[] { "LoginForm", "RegisterForm", "Verify2FAForm" }, dialogs.Select(d => d.GetType().Name).Distinct());
+        Assert.All(dialogs, d => Assert.True(d.IsDisposed, d.GetType().Name + " fermé sans être libéré"));
     }
 
     [Fact]
@@ -148,10 +155,12 @@ public class AccountTests
     {
         string email = Stubs.SignedIn();
         var main = App.Create();
+        Form dialog = null;
         Ui.Do(() => Priv.Handler(main, "OnChangePassword"), f =>
         {
             if (f is ChangePasswordForm)
             {
+                dialog = f;
                 Priv.Type(f, "txtCurrent", "motdepasse1");
                 Priv.Type(f, "txtNew", "nouveau-mdp");
                 Priv.Type(f, "txtConfirm", "nouveau-mdp");
@@ -160,6 +169,7 @@ public class AccountTests
             }
             return Ui.IsMessage(f, "mot de passe a été modifié") && Ui.Reply(f, DialogResult.OK);
         });
+        Assert.True(dialog.IsDisposed, "ChangePasswordForm fermé sans être libéré");
         Assert.Equal("nouveau-mdp", SecureStorage.LoadCredentials().Password);
         Assert.True(ApiClient.CheckAuthAsync(email, "nouveau-mdp").GetAwaiter().GetResult().success);
         Assert.False(ApiClient.CheckAuthAsync(email, "motdepasse1").GetAwaiter().GetResult().success);

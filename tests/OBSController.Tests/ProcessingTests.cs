@@ -187,6 +187,7 @@ public class ProcessingTests
         Stubs.Control("fail", "host=cydania.example&path=ping.php&status=503");
         var main = App.Start();
         var rows = new List<string>();
+        Form dialog = null;
         try
         {
             Ui.Run(() => Process(main, Spoken(".mp4"), 123, "video"), f =>
@@ -196,6 +197,7 @@ public class ProcessingTests
                     return Ui.Reply(f, DialogResult.Yes);
                 if (f is DiagnosticForm diag)
                 {
+                    dialog = diag;
                     rows.AddRange(Priv.Get<ListView>(diag, "lstResults").Items.Cast<ListViewItem>()
                         .Select(i => string.Join(" | ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Take(3).Select(s => s.Text))));
                     return Ui.Reply(f, DialogResult.OK);
@@ -210,6 +212,7 @@ public class ProcessingTests
         }
         Assert.Equal(new[] { "accès au serveur | OK | 200", "ping sans token | ÉCHEC | 503", "ping avec token | ÉCHEC | 503",
             "récupération des clés API | OK | 200", "envoi JSON compressé (gzip) | ÉCHEC | 503" }, rows);
+        Assert.True(dialog.IsDisposed, "DiagnosticForm fermé sans être libéré");
         Assert.Contains($"{email} | Échec du traitement", Stubs.Outbox());
     }
 
