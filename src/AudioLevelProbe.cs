@@ -31,7 +31,8 @@ namespace OBSController
         {
             lock (_lock)
             {
-                var devices = _devices ??= ResolveDevices();
+                // Tant qu'aucun micro n'est trouvé, on le recherche à chaque prélèvement (micro branché entre-temps).
+                var devices = _devices = _devices?.Count > 0 ? _devices : ResolveDevices();
                 DeviceAvailable = devices.Count > 0;
                 bool measured = false;
                 foreach (var device in devices)

@@ -609,6 +609,7 @@ namespace OBSController
                 recordingIndicator?.SetState(RecordingIndicator.State.Recording);
                 recordingIndicator?.UpdateTime(TimeSpan.Zero);
                 _healthAlertLabel = null;
+                recordingIndicator?.SetAlert(null, null);
                 healthMonitor?.Start();
             }
             catch (Exception ex)
@@ -618,6 +619,7 @@ namespace OBSController
                 timer.Stop();
                 healthMonitor?.Stop();
                 _healthAlertLabel = null;
+                recordingIndicator?.SetAlert(null, null);
                 recordingIndicator?.SetState(RecordingIndicator.State.Stopped);
                 trayIcon.Icon = TrayIconHelper.GetBaseIcon();
             }
@@ -700,6 +702,7 @@ namespace OBSController
                 timer.Stop();
                 healthMonitor?.Stop();
                 _healthAlertLabel = null;
+                recordingIndicator?.SetAlert(null, null);
 
                 if (isConnectedToOBS)
                 {
@@ -1016,7 +1019,8 @@ namespace OBSController
 
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            if (!isReallyClosing)
+            // Application.Exit (installation d'une mise à jour) ferme vraiment l'application
+            if (!isReallyClosing && e.CloseReason != CloseReason.ApplicationExitCall)
             {
                 // Empêcher la fermeture normale et juste masquer la fenêtre
                 e.Cancel = true;
@@ -1959,7 +1963,8 @@ namespace OBSController
 
         private async Task<string> ExtractAudioFromMP4(string mp4Path)
         {
-            string wavPath = Path.ChangeExtension(mp4Path, ".wav");
+            // WAV 16 kHz à part : une entrée déjà en .wav ne doit être ni écrasée ni supprimée
+            string wavPath = Path.ChangeExtension(mp4Path, ".16k.wav");
 
             var startInfo = new ProcessStartInfo
             {

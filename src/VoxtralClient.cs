@@ -149,8 +149,9 @@ namespace OBSController
             foreach (var ws in perChunk)
                 if (ws != null) all.AddRange(ws);
             // Chunks can finish in any order, so words are sorted by absolute start time before
-            // they are joined.
-            all.Sort((a, b) => a.Start.CompareTo(b.Start));
+            // they are joined; the sort is stable, so the words of a segment, which share its
+            // start, keep their spoken order.
+            all = all.OrderBy(w => w.Start).ToList();
 
             // 4) Deepgram-shaped JSON
             string json = BuildDeepgramShapedJson(all, total);

@@ -470,6 +470,7 @@ def voxtral(handler, raw):
     duration, utterances = recognize(audio)
     result = {"model": fields.get("model"), "text": " ".join(u[2] for u in utterances), "language": fields.get("language"),
               "usage": {"prompt_audio_seconds": round(duration)}}
+    DB.setdefault("transcriptions", []).append(result["text"])
     if fields.get("response_format") == "verbose_json":
         result["segments"] = [{"id": n, "start": round(s, 3), "end": round(e, 3), "text": t}
                               for n, (s, e, t) in enumerate(utterances)]

@@ -22,7 +22,7 @@ public class ProcessingTests
         Assert.True(p.ExitCode == 0, file + " : " + err);
     }
 
-    /// <summary>A short spoken recording (espeak-ng), as a video or as an mp3.</summary>
+    /// <summary>A short spoken recording (espeak-ng), as a video, an mp3 or the wav itself.</summary>
     private static string Spoken(string extension)
     {
         Directory.CreateDirectory(Media);
@@ -30,9 +30,12 @@ public class ProcessingTests
         if (!File.Exists(wav))
             Run("espeak-ng", $"-v en -g 20 -s 140 -w \"{wav}\" \"{Speech}\"");
         string output = Path.Combine(Media, $"formation-{Guid.NewGuid():N}{extension}");
-        Run("ffmpeg", extension == ".mp3"
-            ? $"-v error -i \"{wav}\" -c:a libmp3lame \"{output}\""
-            : $"-v error -f lavfi -i color=c=blue:s=320x180:r=10 -i \"{wav}\" -shortest -c:v mpeg4 -c:a aac \"{output}\"");
+        if (extension == ".wav")
+            File.Copy(wav, output);
+        else
+            Run("ffmpeg", extension == ".mp3"
+                ? $"-v error -i \"{wav}\" -c:a libmp3lame \"{output}\""
+                : $"-v error -f lavfi -i color=c=blue:s=320x180:r=10 -i \"{wav}\" -shortest -c:v mpeg4 -c:a aac \"{output}\"");
         return output;
     }
 
@@ -116,7 +119,8 @@ public class ProcessingTests
     {
         Stubs.SignedIn(paid: true);
         Stubs.Control("set_provider", "value=voxtral");
-        string audio = Spoken(".mp3");
+        string audio = Spoken(".wav");
+        byte[] original = File.ReadAllBytes(audio);
         var main = App.Start();
         try
         {
@@ -126,7 +130,11 @@ public class ProcessingTests
             Assert.Equal("audio", (string)stored["recording_type"]);
             Assert.Equal(151, (int)stored["jour_formation_id"]);
             Assert.NotEmpty(chunks);
-            Assert.EndsWith(".mp3", (string)stored["video_url"]);
+            Assert.EndsWith(".wav", (string)stored["video_url"]);
+            // the words of each Voxtral segment keep their spoken order
+            Assert.Equal((string)Stubs.Db()["transcriptions"].Last(), (string)stored["transcript_text"]);
+            // the user's own .wav is neither overwritten nor deleted
+            Assert.Equal(original, File.ReadAllBytes(audio));
             Assert.Contains(Stubs.Db()["usage"], u => (string)u["api_name"] == "voxtral" && (string)u["status"] == "success");
         }
         finally

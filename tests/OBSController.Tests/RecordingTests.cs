@@ -150,7 +150,11 @@ public class RecordingTests
                 await Ui.Until(() => tray.Text.StartsWith("cydania - PROBLÈME SON ?"), 5, "info-bulle");
                 Stubs.Obs("SetInputMute", new JObject { ["inputName"] = "Microphone", ["inputMuted"] = false });
                 await Ui.Until(() => !alert.Visible, 30, "retour à la normale");
+                // an alert still shown when the recording stops goes with it
+                Stubs.Obs("SetInputMute", new JObject { ["inputName"] = "Microphone", ["inputMuted"] = true });
+                await Ui.Until(() => alert.Visible, 30, "nouvelle alerte micro coupé");
             });
+            Assert.False(alert.Visible || detail.Visible, "alerte restée après l'arrêt");
             Assert.Contains("ALERTE SON ?", File.ReadAllText(HealthLog));
         }
         finally

@@ -36,19 +36,21 @@ public class StartTests
     {
         string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "cydania", "update_check.log");
         Stubs.Control("set_version");
-        Ui.Run(() => UpdateChecker.CheckForUpdateAsync(null));
-        Assert.EndsWith("déjà à jour — aucune notification", File.ReadAllLines(log).Last());
+        int logged = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
+        // the start checks for updates: quiet when current
+        var main = App.Start();
+        Ui.Run(() => Ui.Until(() => File.ReadAllLines(log).Skip(logged).Any(l => l.EndsWith("déjà à jour — aucune notification")),
+            what: "vérification au démarrage"));
         Assert.Empty(Ui.Seen);
 
         Stubs.Control("set_version", "version=1.1.0");
-        Ui.ExitRequested = false;
         string offer = null;
         int installs = Stubs.Calls().Split('\n').Count(l => l.StartsWith("installer"));
         try
         {
             Ui.Run(async () =>
             {
-                _ = UpdateChecker.CheckForUpdateAsync(null);
+                _ = UpdateChecker.CheckForUpdateAsync(main);
                 await Ui.Until(() => offer != null, what: "proposition de mise à jour");
             }, f =>
             {
@@ -62,11 +64,17 @@ public class StartTests
                 Thread.Sleep(200);
             Assert.True(Stubs.Calls().Split('\n').Count(l => l.StartsWith("installer")) > installs, "l'installeur n'a pas été lancé");
             Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "cydania-setup.exe")));
-            Assert.True(Ui.ExitRequested);
+            // the program closes while its installer runs: main form and tray icon gone
+            var tray = Priv.Get<NotifyIcon>(main, "trayIcon");
+            while (!main.IsDisposed && DateTime.Now < end)
+                Thread.Sleep(200);
+            Assert.True(main.IsDisposed, "le programme ne s'est pas fermé");
+            Assert.False(tray.Visible);
         }
         finally
         {
             Stubs.Control("set_version");
+            App.Quit(main);
         }
     }
 }

@@ -11,11 +11,10 @@ namespace OBSController.Tests;
 /// </summary>
 public static class Ui
 {
-    private static Form host;
+    private static Control host;
     private static Thread thread;
     private static Func<Form, bool> answer;
     public static readonly List<string> Seen = new List<string>();
-    public static bool ExitRequested;
     private static Exception handlerError;
 
     private static void EnsureThread()
@@ -27,23 +26,16 @@ public static class Ui
         var ready = new ManualResetEvent(false);
         thread = new Thread(() =>
         {
-            host = new Form
-            {
-                ShowInTaskbar = false, FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual,
-                Location = new System.Drawing.Point(-2000, -2000), Size = new System.Drawing.Size(1, 1)
-            };
-            host.Show();
-            // Application.Exit (the update job) is seen here and refused, so the loop goes on
-            host.FormClosing += (s, e) =>
-            {
-                if (e.CloseReason == CloseReason.ApplicationExitCall) ExitRequested = true;
-                e.Cancel = true;
-            };
+            // not a form: Application.Exit (the update job) closes the program's forms and ends
+            // the loop, which starts again on this same thread
+            host = new Control();
+            host.CreateControl();
             var timer = new System.Windows.Forms.Timer { Interval = 150 };
             timer.Tick += (s, e) => AnswerDialogs();
             timer.Start();
             ready.Set();
-            Application.Run();
+            while (true)
+                Application.Run();
         });
         thread.IsBackground = true;
         thread.SetApartmentState(ApartmentState.STA);
