@@ -5,8 +5,8 @@ of python3 named obs64 so that the program sees an "obs64" process (stubs/start.
 It keeps real state: scenes and scene items, inputs with kinds, settings and mute (a "Microphone"
 wasapi input with device_id "default" at start), video settings, record status with pause, and a
 record directory (STUBS_STATE/obs-records). StopRecord leaves a real .mkv of the recorded length,
-made with ffmpeg. GetSourceScreenshot gives a PNG of the capture: black when the capture source is
-not shown or when the screen is black.
+made with ffmpeg and ready when it answers, as OBS writes while recording. GetSourceScreenshot
+gives a PNG of the capture: black when the capture source is not shown or when the screen is black.
 
 What a user would change in OBS is done with the same requests, from any client: SetInputMute,
 StopRecord, SetSceneItemEnabled, RemoveInput; and "StandInSetScreenBlack" {"black": bool} stands
@@ -84,9 +84,16 @@ class Obs:
         video = "testsrc=size=320x180:rate=10" if shown and not self.black else "color=c=black:size=320x180:rate=10"
         mic = self.inputs.get("Microphone")
         audio = "anullsrc=r=48000:cl=mono" if mic is None or mic["muted"] else "sine=frequency=440:sample_rate=48000"
-        subprocess.run(["ffmpeg", "-hide_banner", "-loglevel", "error", "-nostdin", "-y", "-f", "lavfi", "-i", video,
-                        "-f", "lavfi", "-i", audio, "-t", "%.2f" % max(1.0, seconds), "-c:v", "mpeg4", "-c:a", "aac",
-                        "-shortest", path], check=True)
+        ffmpeg = ["ffmpeg", "-hide_banner", "-loglevel", "error", "-nostdin", "-y"]
+        # a 10 s clip of this picture and sound, made once, is repeated by stream copy up to the
+        # recorded length: two hours take a second or two, well within the client's timeout
+        clip = os.path.join(STATE, "obs-clip-%s-%s.mkv" % (video.split("=")[0], audio.split("=")[0]))
+        if not os.path.exists(clip):
+            subprocess.run(ffmpeg + ["-f", "lavfi", "-i", video, "-f", "lavfi", "-i", audio, "-t", "10", "-c:v", "mpeg4",
+                                     "-c:a", "aac", "-shortest", clip + ".part.mkv"], check=True)
+            os.replace(clip + ".part.mkv", clip)
+        subprocess.run(ffmpeg + ["-stream_loop", "-1", "-i", clip, "-t", "%.2f" % max(1.0, seconds), "-c", "copy", path],
+                       check=True)
         return path
 
     # -- requests

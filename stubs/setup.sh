@@ -1,8 +1,16 @@
 #!/bin/bash
-# Set-up of the stand-ins on this machine (as root): maps the host names the program and the
-# API-keys answer use to 127.0.0.1 in /etc/hosts (each line only when missing), makes a throwaway
-# CA and a server certificate for them, and has the system and Mono trust that CA.
+# Set-up of this machine for the start and the test commands (as root): installs the Debian
+# packages they need that are missing (the one list of both), maps the host names the program and
+# the API-keys answer use to 127.0.0.1 in /etc/hosts (each line only when missing), makes a
+# throwaway CA and a server certificate for them, and has the system and Mono trust that CA.
 set -e
+packages="mono-complete ca-certificates-mono libgdiplus xvfb trayer ffmpeg espeak-ng pocketsphinx-en-us openssl"
+missing=$(for p in $packages; do dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q "ok installed" || echo "$p"; done)
+if [ -n "$missing" ]; then
+  apt-get update
+  DEBIAN_FRONTEND=noninteractive apt-get install -y $missing
+fi
+
 state=${STUBS_STATE:-/tmp/cydania-stubs}
 hosts="www.cydania.example cydania.example updates.example api.anthropic.com api.openai.com api.deepgram.com api.mistral.ai s3.eu-central-003.backblazeb2.com"
 for host in $hosts; do

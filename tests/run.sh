@@ -1,14 +1,8 @@
 #!/bin/bash
-# The test command (as root): installs what is missing, builds, sets up and starts the stand-ins
-# and an Xvfb display, runs the tests, then stops what it started.
+# The test command (as root): installs what is missing (stubs/setup.sh), builds, sets up and
+# starts the stand-ins and an Xvfb display, runs the tests, then stops what it started.
 set -e
 root=$(cd "$(dirname "$0")/.." && pwd)
-packages="mono-complete ca-certificates-mono libgdiplus xvfb ffmpeg espeak-ng pocketsphinx-en-us openssl"
-missing=$(for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
-if [ -n "$missing" ]; then
-  apt-get update
-  DEBIAN_FRONTEND=noninteractive apt-get install -y $missing
-fi
 
 export STUBS_STATE=${STUBS_STATE:-/tmp/cydania-stubs-test}
 rm -rf "$STUBS_STATE"
