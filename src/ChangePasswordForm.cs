@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Windows.Forms;
 
 namespace OBSController
@@ -7,81 +6,21 @@ namespace OBSController
     /// <summary>
     /// Changement du mot de passe du compte connecté
     /// </summary>
-    public class ChangePasswordForm : Form
+    public class ChangePasswordForm : AccountFieldsForm
     {
         private readonly string email;
         private TextBox txtCurrent;
         private TextBox txtNew;
         private TextBox txtConfirm;
         private Button btnChange;
-        private Button btnCancel;
 
-        public ChangePasswordForm(string email)
+        public ChangePasswordForm(string email) : base("cydania - changer le mot de passe", 330)
         {
             this.email = email;
-            InitializeComponent();
-        }
-
-        private void InitializeComponent()
-        {
-            this.Text = "cydania - changer le mot de passe";
-            this.Size = new Size(400, 330);
-            this.StartPosition = FormStartPosition.CenterScreen;
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
-            this.BackColor = Color.White;
-
-            txtCurrent = AddField("mot de passe actuel :", 20);
-            txtNew = AddField("nouveau mot de passe :", 75);
-            txtConfirm = AddField("confirmer le nouveau mot de passe :", 130);
-
-            btnChange = new Button
-            {
-                Text = "Changer le mot de passe",
-                Location = new Point(30, 195),
-                Size = new Size(340, 35),
-                Font = new Font("Segoe UI", 10, FontStyle.Bold),
-                BackColor = Color.FromArgb(26, 35, 126),
-                ForeColor = Color.White,
-                FlatStyle = FlatStyle.Flat
-            };
-            btnChange.FlatAppearance.BorderSize = 0;
-            btnChange.Click += BtnChange_Click;
-
-            btnCancel = new Button
-            {
-                Text = "Annuler",
-                Location = new Point(30, 240),
-                Size = new Size(340, 30),
-                Font = new Font("Segoe UI", 9),
-                FlatStyle = FlatStyle.Flat,
-                DialogResult = DialogResult.Cancel
-            };
-
-            this.Controls.Add(btnChange);
-            this.Controls.Add(btnCancel);
-            this.AcceptButton = btnChange;
-            this.CancelButton = btnCancel;
-        }
-
-        private TextBox AddField(string label, int y)
-        {
-            this.Controls.Add(new Label
-            {
-                Text = label,
-                Location = new Point(30, y),
-                Size = new Size(340, 20)
-            });
-            var textBox = new TextBox
-            {
-                Location = new Point(30, y + 22),
-                Size = new Size(340, 25),
-                Font = new Font("Segoe UI", 10),
-                UseSystemPasswordChar = true
-            };
-            this.Controls.Add(textBox);
-            return textBox;
+            txtCurrent = AddField("mot de passe actuel :", 20, true);
+            txtNew = AddField("nouveau mot de passe :", 75, true);
+            txtConfirm = AddField("confirmer le nouveau mot de passe :", 130, true);
+            btnChange = AddButtons("Changer le mot de passe", 195, BtnChange_Click);
         }
 
         private async void BtnChange_Click(object? sender, EventArgs e)

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Windows.Forms;
 
 namespace OBSController
@@ -8,7 +7,7 @@ namespace OBSController
     /// Création de compte : nom, prénom, email et mot de passe, puis code de vérification
     /// envoyé par email (Verify2FAForm en mode inscription)
     /// </summary>
-    public class RegisterForm : Form
+    public class RegisterForm : AccountFieldsForm
     {
         private TextBox txtNom;
         private TextBox txtPrenom;
@@ -16,78 +15,18 @@ namespace OBSController
         private TextBox txtPassword;
         private TextBox txtConfirm;
         private Button btnRegister;
-        private Button btnCancel;
 
         public ApiClient.UserData UserData { get; private set; }
         public string Password { get; private set; }
 
-        public RegisterForm()
+        public RegisterForm() : base("cydania - créer un compte", 440)
         {
-            InitializeComponent();
-        }
-
-        private void InitializeComponent()
-        {
-            this.Text = "cydania - créer un compte";
-            this.Size = new Size(400, 440);
-            this.StartPosition = FormStartPosition.CenterScreen;
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
-            this.BackColor = Color.White;
-
             txtNom = AddField("nom :", 20, false);
             txtPrenom = AddField("prénom :", 75, false);
             txtEmail = AddField("adresse email :", 130, false);
             txtPassword = AddField("mot de passe :", 185, true);
             txtConfirm = AddField("confirmer le mot de passe :", 240, true);
-
-            btnRegister = new Button
-            {
-                Text = "Créer mon compte",
-                Location = new Point(30, 305),
-                Size = new Size(340, 35),
-                Font = new Font("Segoe UI", 10, FontStyle.Bold),
-                BackColor = Color.FromArgb(26, 35, 126),
-                ForeColor = Color.White,
-                FlatStyle = FlatStyle.Flat
-            };
-            btnRegister.FlatAppearance.BorderSize = 0;
-            btnRegister.Click += BtnRegister_Click;
-
-            btnCancel = new Button
-            {
-                Text = "Annuler",
-                Location = new Point(30, 350),
-                Size = new Size(340, 30),
-                Font = new Font("Segoe UI", 9),
-                FlatStyle = FlatStyle.Flat,
-                DialogResult = DialogResult.Cancel
-            };
-
-            this.Controls.Add(btnRegister);
-            this.Controls.Add(btnCancel);
-            this.AcceptButton = btnRegister;
-            this.CancelButton = btnCancel;
-        }
-
-        private TextBox AddField(string label, int y, bool password)
-        {
-            this.Controls.Add(new Label
-            {
-                Text = label,
-                Location = new Point(30, y),
-                Size = new Size(340, 20)
-            });
-            var textBox = new TextBox
-            {
-                Location = new Point(30, y + 22),
-                Size = new Size(340, 25),
-                Font = new Font("Segoe UI", 10),
-                UseSystemPasswordChar = password
-            };
-            this.Controls.Add(textBox);
-            return textBox;
+            btnRegister = AddButtons("Créer mon compte", 305, BtnRegister_Click);
         }
 
         private async void BtnRegister_Click(object? sender, EventArgs e)
