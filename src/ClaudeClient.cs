@@ -232,10 +232,10 @@ namespace OBSController
             {
                 return await GenerateMonoChapterSummary(chunks);
             }
-            catch
+            catch (Exception fallbackError)
             {
                 throw new Exception($"échec après {maxRetries} tentatives : {lastError?.Message}\n\n" +
-                    $"le sommaire n'a pas pu être généré");
+                    $"le sommaire n'a pas pu être généré : {fallbackError.Message}", fallbackError);
             }
         }
 
@@ -399,8 +399,8 @@ namespace OBSController
 
             // This marker walk reads boundaries in one forward pass with a single cursor, so it
             // relies on the list being sorted by ChunkIndex, which IdentifySemanticBoundaries does
-            // before returning. Each chunk can match at most one boundary, and the cursor only
-            // moves forward when a chunk matches.
+            // before returning. Each chunk gets at most one marker, and the cursor moves past every
+            // boundary of a matching chunk, duplicates included.
             int boundaryIdx = 0;
             for (int i = 0; i < chunks.Count; i++)
             {
@@ -410,7 +410,7 @@ namespace OBSController
                 // The marker text is what the pass 2 prompt refers to as a major transition. It
                 // must stay identical to the wording in that prompt.
                 string marker = isBoundary ? " ⚠\uFE0F TRANSITION MAJEURE : " + boundaries[boundaryIdx].NewTopic : "";
-                if (isBoundary) boundaryIdx++;
+                while (boundaryIdx < boundaries.Count && boundaries[boundaryIdx].ChunkIndex == i) boundaryIdx++;
 
                 int minutes = (int)(chunk.StartTime / 60);
                 int seconds = (int)(chunk.StartTime % 60);
@@ -542,10 +542,11 @@ namespace OBSController
             // values. The model is asked to copy them rather than estimate them.
             string promptText = $"tu es un expert en pédagogie. analyse le transcript suivant et produis un sommaire pédagogique mono-chapitre.\r\n\r\n## CONTEXTE\r\n\r\nce transcript représente une vidéo de formation au contenu cohérent et centré sur un seul sujet principal (ou dont les transitions sémantiques n'ont pas pu être distinguées). ta mission est de produire un sommaire utilisable même dans ce cas.\r\n\r\n## RÈGLES DE STYLE FRANÇAISES (STRICT)\r\n\r\n- ne JAMAIS mettre de majuscule après les deux-points\r\n- titres en minuscules sauf noms propres et acronymes\r\n- formulation naturelle et fluide\r\n\r\n## FORMAT JSON DE SORTIE (OBLIGATOIRE)\r\n\r\n{{\r\n  \"duration_minutes\": {totalDurationMinutes},\r\n  \"total_chunks\": {chunks.Count},\r\n  \"main_topic\": \"titre général descriptif du contenu de la vidéo\",\r\n  \"pedagogical_approach\": \"description brève de la méthode pédagogique observée (1 phrase)\",\r\n  \"chapters\": [\r\n    {{\r\n      \"title\": \"titre explicite et informatif du contenu principal\",\r\n      \"chunk_index\": 0,\r\n      \"duration_minutes\": {totalDurationMinutes},\r\n      \"key_concepts\": [\"concept clé 1\", \"concept clé 2\", \"concept clé 3\", \"concept clé 4\", \"concept clé 5\"],\r\n      \"learning_objectives\": \"résumé descriptif synthétique des éléments, idées et points abordés dans ce chapitre, en 2-3 phrases. formulation neutre adaptée à tout contexte d'usage : formation, restitution d'audit, présentation d'étude, conférence, etc. éviter toute formulation du type 'l'apprenant sait/maîtrise' — décrire le contenu, pas un objectif d'apprentissage\"\r\n    }}\r\n  ]\r\n}}\r\n\r\n## TRANSCRIPT À ANALYSER\r\n\r\n{fullTranscript}\r\n\r\n## INSTRUCTIONS FINALES\r\n\r\n1. produis un seul chapitre couvrant l'intégralité de la vidéo (chunk_index = 0)\r\n2. le titre doit être riche et informatif (pas générique)\r\n3. les key_concepts doivent être concrets et tirés du contenu réel (5-8 concepts)\r\n4. retourne UNIQUEMENT le JSON, sans texte avant/après\r\n5. commence directement par {{ et termine par }}\r\n\r\nIMPORTANT : ta réponse doit commencer par {{ et se terminer par }} - rien d'autre.";
 
-            // limiter la taille pour éviter les timeouts
+            // limiter la taille pour éviter les timeouts : seul le transcript est coupé, les instructions finales restent
             int maxChars = 400000;
             if (promptText.Length > maxChars)
-                promptText = promptText.Substring(0, maxChars) + "\n\n[transcript tronqué]";
+                promptText = promptText.Replace(fullTranscript,
+                    fullTranscript.Substring(0, fullTranscript.Length - (promptText.Length - maxChars)) + "\n\n[transcript tronqué]");
 
             var requestBody = new
             {

@@ -183,7 +183,7 @@ namespace OBSController
                     cboJours.Enabled = false;
                     
                     // While this await runs, the user can pick another course and start a second
-                    // load; both loads then add their days to the same list.
+                    // load; a load whose course is no longer selected adds no day.
                     await LoadJoursAsync(formation.Id);
                     
                     // The list is enabled again even when the load failed or returned no days. The
@@ -428,6 +428,10 @@ namespace OBSController
                     
                     var content = await response.Content.ReadAsStringAsync();
                     var result = JObject.Parse(content);
+                    
+                    // Another course was selected meanwhile: its own load fills the list
+                    if ((cboFormations.SelectedItem as Formation)?.Id != formationId)
+                        return;
                     
                     // If "success" exists but cannot be converted to a boolean, Value<bool>()
                     // throws, and the catch reports it as a load error.

@@ -635,15 +635,13 @@ namespace OBSController
 
             if (!pauseStartTime.HasValue)
             {
-                // Mettre en pause
-                pauseStartTime = DateTime.Now;
-
                 // Mettre en pause dans OBS
                 if (isConnectedToOBS)
                 {
                     try
                     {
                         obs.SendRequest("PauseRecord", null);
+                        pauseStartTime = DateTime.Now;
                         trayIcon.Text = "cydania - en pause";
                         trayIcon.Icon = TrayIconHelper.GetPausedIcon();
                         recordingIndicator?.SetState(RecordingIndicator.State.Paused);
@@ -780,7 +778,19 @@ namespace OBSController
                     catch (Exception ex)
                     {
                         MessageBox.Show("Erreur lors de l'arrêt de l'enregistrement : " + ex.Message, "Erreur");
+                        // StopRecord a échoué : l'enregistrement continue, minuterie et surveillance comprises
+                        if (isRecording)
+                        {
+                            timer.Start();
+                            healthMonitor?.Start();
+                        }
                     }
+                }
+                else
+                {
+                    MessageBox.Show("OBS n'est pas connecté : l'enregistrement n'a pas pu être arrêté.", "Erreur");
+                    timer.Start();
+                    healthMonitor?.Start();
                 }
             }
         }
@@ -1019,8 +1029,8 @@ namespace OBSController
 
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Application.Exit (installation d'une mise à jour) ferme vraiment l'application
-            if (!isReallyClosing && e.CloseReason != CloseReason.ApplicationExitCall)
+            // Application.Exit (installation d'une mise à jour) et l'arrêt de Windows ferment vraiment l'application
+            if (!isReallyClosing && e.CloseReason != CloseReason.ApplicationExitCall && e.CloseReason != CloseReason.WindowsShutDown)
             {
                 // Empêcher la fermeture normale et juste masquer la fenêtre
                 e.Cancel = true;

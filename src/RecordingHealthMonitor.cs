@@ -67,6 +67,8 @@ internal sealed class RecordingHealthMonitor : IDisposable
 
     private int _ticksSinceProbe;
     private int _probeRunning;
+    /// <summary>Held by the background probe and by Start, ResetAccumulators and Dispose on the UI thread.</summary>
+    private readonly object _stateLock = new();
 
     private string? _captureSourceName;
     private bool _sourcesResolved;
@@ -109,22 +111,25 @@ internal sealed class RecordingHealthMonitor : IDisposable
     {
         // Stopping first ensures a repeated Start never leaves two timers ticking.
         Stop();
-        _audioDeadSince = null;
-        _audioQuietSince = null;
-        _videoBlackSince = null;
-        _micUnavailableSince = null;
-        _micMissingSince = null;
-        _lastLabel = null;
-        _lastDetail = null;
-        _sourcesResolved = false;
-        _startedAt = DateTime.Now;
-        _preflightDone = false;
-        _preflightPeak = 0f;
-        _lastLuma = null;
-        _probeAligned = false;
+        lock (_stateLock)
+        {
+            _audioDeadSince = null;
+            _audioQuietSince = null;
+            _videoBlackSince = null;
+            _micUnavailableSince = null;
+            _micMissingSince = null;
+            _lastLabel = null;
+            _lastDetail = null;
+            _sourcesResolved = false;
+            _startedAt = DateTime.Now;
+            _preflightDone = false;
+            _preflightPeak = 0f;
+            _lastLuma = null;
+            _probeAligned = false;
 
-        // Discards any peak gathered before this recording started.
-        _audioProbe.ReadAndResetPeak();
+            // Discards any peak gathered before this recording started.
+            _audioProbe.ReadAndResetPeak();
+        }
 
         // Le premier contrôle a lieu peu après le démarrage au lieu d'attendre un intervalle complet.
         _ticksSinceProbe = ProbeIntervalSeconds * 1000 / AudioSampleIntervalMs
@@ -150,14 +155,17 @@ internal sealed class RecordingHealthMonitor : IDisposable
     /// <summary>Remet à zéro les durées d'incident et le pic audio mesuré.</summary>
     public void ResetAccumulators()
     {
-        _audioDeadSince = null;
-        _audioQuietSince = null;
-        _videoBlackSince = null;
-        _micUnavailableSince = null;
-        _micMissingSince = null;
-        // The peak is cleared along with the timers, so the next probe measures only fresh
-        // samples.
-        _audioProbe.ReadAndResetPeak();
+        lock (_stateLock)
+        {
+            _audioDeadSince = null;
+            _audioQuietSince = null;
+            _videoBlackSince = null;
+            _micUnavailableSince = null;
+            _micMissingSince = null;
+            // The peak is cleared along with the timers, so the next probe measures only fresh
+            // samples.
+            _audioProbe.ReadAndResetPeak();
+        }
     }
 
     private void OnTick(object? sender, EventArgs e)
@@ -201,7 +209,9 @@ internal sealed class RecordingHealthMonitor : IDisposable
         {
             try
             {
-                HealthReport? report = RunProbe(audioPeak, micDeviceAvailable, micMeasurable);
+                HealthReport? report;
+                lock (_stateLock)
+                    report = RunProbe(audioPeak, micDeviceAvailable, micMeasurable);
                 if (report != null)
                     HealthChanged?.Invoke(this, report);
             }
@@ -316,15 +326,18 @@ internal sealed class RecordingHealthMonitor : IDisposable
         if (elapsed < PreflightSeconds)
             return null;
 
-        // The check waits while any timer is still running, even one below its alert delay. A dead
-        // mic, a missing device or a black screen may still recover or turn into an alert.
+        // The check waits while any timer is still running, even one below its alert delay, unless
+        // the check's own verdict already sees the same silence or black screen. A dead mic, a
+        // missing device or a black screen may still recover or turn into an alert. Without a level
+        // measurement there is nothing to confirm yet.
         bool uncertain =
             !_probeAligned ||
             !micDeviceAvailable ||
+            !micMeasurable ||
             _micUnavailableSince != null ||
             _micMissingSince != null ||
-            _audioDeadSince != null ||
-            _videoBlackSince != null;
+            (_audioDeadSince != null && _preflightPeak >= AudioDeadThreshold) ||
+            (_videoBlackSince != null && !(_lastLuma < BlackLumaThreshold));
 
         // Mesure encore incertaine et on n'a pas atteint le délai max : on attend.
         if (uncertain && elapsed < PreflightMaxSeconds)
@@ -707,7 +720,8 @@ internal sealed class RecordingHealthMonitor : IDisposable
     public void Dispose()
     {
         Stop();
-        _audioProbe.Dispose();
+        lock (_stateLock)
+            _audioProbe.Dispose();
     }
 
     /// <summary>Constat de santé d'une sonde.</summary>

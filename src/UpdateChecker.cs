@@ -49,6 +49,14 @@ namespace OBSController
                     return;
                 }
 
+                // L'installeur ne se télécharge qu'en HTTPS depuis le serveur des mises à jour
+                if (!Uri.TryCreate(downloadUrl, UriKind.Absolute, out var downloadUri) ||
+                    downloadUri.Scheme != Uri.UriSchemeHttps || downloadUri.Host != new Uri(VersionUrl).Host)
+                {
+                    Log("download_url hors du serveur des mises à jour — abandon : " + downloadUrl);
+                    return;
+                }
+
                 var latest = new Version(latestVersion);
                 Log($"comparaison : serveur={latestVersion} > local={localVersion} ? {latest > new Version(localVersion)}");
 

@@ -262,9 +262,9 @@ namespace OBSController
             }
             finally
             {
-                // Also runs after an expiry during the request and after Close, so Verify is
-                // always re-enabled here.
-                btnVerify.Enabled = true;
+                // Also runs after an expiry during the request and after Close; an expired code
+                // leaves Verify disabled until Resend.
+                btnVerify.Enabled = remainingSeconds > 0;
                 btnVerify.Text = "Vérifier";
             }
         }

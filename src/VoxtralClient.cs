@@ -226,6 +226,8 @@ namespace OBSController
                 }
                 catch (Exception ex)
                 {
+                    // Rate limit exhausted: give up at once instead of retrying.
+                    if (rateAttempts > MAX_RATE_LIMIT) throw;
                     last = ex;
                     attempt++;
                     if (attempt >= MAX_RETRIES) break;

@@ -656,6 +656,8 @@ class Handler(BaseHTTPRequestHandler):
                     data = json.load(f)
                 if DB["version"]:
                     data["version"] = DB["version"]
+                if DB.get("download_url"):
+                    data["download_url"] = DB["download_url"]
                 return 200, data
             if path == "/download/cydania-setup.exe":
                 with open(os.path.join(STATE, "cydania-setup.exe"), "rb") as f:
@@ -704,6 +706,7 @@ def control(name, query):
         DB["provider"] = query["value"]
     elif name == "set_version":
         DB["version"] = query.get("version") or None
+        DB["download_url"] = query.get("download") or None
     elif name == "fail":
         DB["fail"] = [r for r in DB["fail"] if r["count"] != 0]
         if query.get("path"):

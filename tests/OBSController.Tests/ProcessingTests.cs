@@ -77,6 +77,13 @@ public class ProcessingTests
                     {
                         var jours = Priv.Get<ComboBox>(form, "cboJours");
                         await Ui.Until(() => jours.Items.Count == 3, what: "jours de la formation");
+                        // another course picked while the first one's days load: only the selected course's days
+                        var formations = Priv.Get<ComboBox>(form, "cboFormations");
+                        formations.SelectedIndex = 1;
+                        formations.SelectedIndex = 0;
+                        await Ui.Until(() => jours.Items.Count >= 3, what: "jours rechargés");
+                        await Task.Delay(1500);
+                        Assert.Equal(3, jours.Items.Count);
                         Assert.Equal("Jour 1 (Sans vidéo)", jours.Items[0].ToString());
                         Priv.Set(form, "VideoFilePath", video);
                         var ok = form.Controls.OfType<Button>().Single(b => b.Text == "OK");

@@ -219,6 +219,8 @@ public class RecordingTests
 
             Stubs.Obs("StandInSetScreenBlack", new JObject { ["black"] = true });
             Assert.Null(Priv.Call(monitor, "CheckVideo", t0));
+            // black since the start: the startup check says so at 30 s
+            Assert.Contains("l'écran filmé est noir", (string)Preflight(monitor, 0.5f, true, true, t0)[6]);
             Assert.Contains("entièrement noir depuis 2 min", (string)Priv.Call(monitor, "CheckVideo", t0.AddSeconds(125)));
             Stubs.Obs("StandInSetScreenBlack", new JObject { ["black"] = false });
             Assert.Null(Priv.Call(monitor, "CheckVideo", t0.AddSeconds(135)));
@@ -240,6 +242,30 @@ public class RecordingTests
         }
     }
 
+    /// <summary>The startup check 31 s after the start of an aligned level probe: its result and problems.</summary>
+    private static object[] Preflight(object monitor, float peak, bool measurable, bool video, DateTime now)
+    {
+        Priv.Set(monitor, "_probeAligned", true);
+        Priv.Set(monitor, "_startedAt", now.AddSeconds(-31));
+        var args = new object[] { peak, true, measurable, video, now, null, null };
+        args[0] = Priv.Call(monitor, "RunPreflight", args);
+        return args;
+    }
+
+    [Fact]
+    public void StartupCheckSeesSilenceButConfirmsNothingUnmeasured()
+    {
+        var t0 = DateTime.Now;
+        var dead = new RecordingHealthMonitor((type, data) => null, () => true, () => false, () => false);
+        Priv.Set(dead, "_audioDeadSince", t0.AddSeconds(-28));
+        Assert.Contains("le micro n'a renvoyé aucun signal", (string)Preflight(dead, 0f, true, false, t0)[5]);
+
+        var unmeasured = new RecordingHealthMonitor((type, data) => null, () => true, () => false, () => false);
+        var result = Preflight(unmeasured, 0.5f, false, false, t0);
+        Assert.Null(result[0]);
+        Assert.False(Priv.Get<bool>(unmeasured, "_preflightDone"));
+    }
+
     [Fact]
     public void QuitAsksWhileRecordingAndRemovesTrayIcon()
     {
@@ -255,6 +281,11 @@ public class RecordingTests
             Ui.Do(() => Priv.Handler(main, "OnExit"), f => Ui.IsMessage(f, "Un enregistrement est en cours") && Ui.Reply(f, DialogResult.No));
             Assert.False(main.IsDisposed);
             Assert.True(tray.Visible);
+
+            // Windows shutting down is a real close: asked like a quit, not cancelled in silence
+            Ui.Do(() => Priv.Call(main, "MainForm_FormClosing", main, new FormClosingEventArgs(CloseReason.WindowsShutDown, false)),
+                f => Ui.IsMessage(f, "Un enregistrement est en cours") && Ui.Reply(f, DialogResult.No));
+            Assert.Single(Ui.Seen);
 
             Ui.Do(() => Priv.Handler(main, "OnExit"), f => Ui.IsMessage(f, "Un enregistrement est en cours") && Ui.Reply(f, DialogResult.Yes));
             Assert.False(tray.Visible);

@@ -43,6 +43,12 @@ public class StartTests
             what: "vérification au démarrage"));
         Assert.Empty(Ui.Seen);
 
+        // an installer offered from another host than the update server is never offered
+        Stubs.Control("set_version", "version=1.1.0&download=" + Uri.EscapeDataString("https://www.cydania.example/cydania-setup.exe"));
+        Ui.Run(() => UpdateChecker.CheckForUpdateAsync(main), f => Ui.Reply(f, DialogResult.No));
+        Assert.Empty(Ui.Seen);
+        Assert.Contains("download_url hors du serveur des mises à jour", File.ReadAllLines(log).Last());
+
         Stubs.Control("set_version", "version=1.1.0");
         string offer = null;
         int installs = Stubs.Calls().Split('\n').Count(l => l.StartsWith("installer"));
