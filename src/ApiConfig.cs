@@ -154,8 +154,8 @@ namespace OBSController
             };
 
             // prévalide l'URL serveur (format) pour lever une erreur claire
-            if (!Uri.TryCreate(config.ServerApiUrl, UriKind.Absolute, out var _serverUri) ||
-                (_serverUri.Scheme != Uri.UriSchemeHttp && _serverUri.Scheme != Uri.UriSchemeHttps))
+            if (!Uri.TryCreate(config.ServerApiUrl, UriKind.Absolute, out var serverUri) ||
+                (serverUri.Scheme != Uri.UriSchemeHttp && serverUri.Scheme != Uri.UriSchemeHttps))
             {
                 throw new Exception($"URL du serveur invalide : {config.ServerApiUrl}");
             }
@@ -339,8 +339,8 @@ namespace OBSController
             }
 
             // clé Mistral : requise seulement si le moteur Voxtral est sélectionné
-            var _provider = (TranscriptionProvider ?? "deepgram").Trim().ToLowerInvariant();
-            if (_provider == "voxtral" || _provider == "mistral")
+            var provider = (TranscriptionProvider ?? "deepgram").Trim().ToLowerInvariant();
+            if (provider == "voxtral" || provider == "mistral")
             {
                 if (string.IsNullOrWhiteSpace(MistralApiKey) || MistralApiKey.Contains("YOUR_"))
                 {

@@ -1360,8 +1360,8 @@ namespace OBSController
                         obs.Connect("ws://localhost:4455", "OBS_WEBSOCKET_PASSWORD");
 
                         // Attendre jusqu'à 4 secondes que l'événement Connected se déclenche
-                        DateTime endOfConnBox = DateTime.Now.AddSeconds(4);
-                        while (DateTime.Now < endOfConnBox && !isConnectedToOBS)
+                        DateTime connectedDeadline = DateTime.Now.AddSeconds(4);
+                        while (DateTime.Now < connectedDeadline && !isConnectedToOBS)
                         {
                             System.Threading.Thread.Sleep(100);
                         }
@@ -1826,7 +1826,7 @@ namespace OBSController
                 return;
             }
 
-            string statusLabel = user.statut == "T" ? "Période d'essai" : "Abonné";
+            string statusText = user.statut == "T" ? "Période d'essai" : "Abonné";
             string daysInfo = "";
 
             if (user.statut == "T")
@@ -1846,7 +1846,7 @@ namespace OBSController
             string message =
                 $"Email : {user.email}\n" +
                 $"Nom : {user.nom} {user.prenom}\n" +
-                $"Statut : {statusLabel}{daysInfo}\n" +
+                $"Statut : {statusText}{daysInfo}\n" +
                 $"Expiration : {DateTime.Parse(user.expiration_date):dd/MM/yyyy}";
 
             MessageBox.Show(message, "Mon compte", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -2262,7 +2262,7 @@ namespace OBSController
             this.AutoScaleDimensions = new SizeF(8F, 20F);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(800, 450);
-            this.Name = "Form1";
+            this.Name = "MainForm";
             this.ShowInTaskbar = false;
             this.Text = "cydania - OBS Controller";
             this.WindowState = FormWindowState.Minimized;
