@@ -70,7 +70,7 @@ namespace OBSController
                 var url = $"{serverUrl}/log_api_usage.php";
                 
                 // Envoi asynchrone
-                var response = await httpClient.PostAsync(url, content).ConfigureAwait(false);
+                await httpClient.PostAsync(url, content).ConfigureAwait(false);
                 
                 // On ignore la réponse (pas besoin de confirmation)
             }

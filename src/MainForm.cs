@@ -720,7 +720,7 @@ namespace OBSController
                         var recordInfo = obs.SendRequest("GetRecordDirectory", null);
                         if (recordInfo != null)
                         {
-                            var recordingFolder = JObject.Parse(recordInfo.ToString())["recordDirectory"]?.ToString();
+                            var recordingFolder = recordInfo["recordDirectory"]?.ToString();
                             if (!string.IsNullOrEmpty(recordingFolder))
                             {
                                 var latestFile = new DirectoryInfo(recordingFolder)
@@ -2177,12 +2177,7 @@ namespace OBSController
                 for (int chapterIndex = 0; chapterIndex < chapters.Count; chapterIndex++)
                 {
                     var chapter = chapters[chapterIndex];
-                    var keyConceptsToken = chapter["key_concepts"];
-
-                    if (keyConceptsToken == null)
-                        continue;
-
-                    var keyConcepts = keyConceptsToken as JArray;
+                    var keyConcepts = chapter["key_concepts"] as JArray;
                     if (keyConcepts == null || keyConcepts.Count == 0)
                         continue;
 

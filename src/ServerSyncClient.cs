@@ -112,7 +112,6 @@ namespace OBSController
             };
 
             string jsonPayload = JsonConvert.SerializeObject(payload);
-            int originalSize = Encoding.UTF8.GetByteCount(jsonPayload);
             
             // Compresser le payload avec gzip
             byte[] compressedData = CompressGzip(jsonPayload);

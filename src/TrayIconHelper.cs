@@ -66,10 +66,7 @@ namespace OBSController
                     int margin = 1;
                     int x = 32 - dotSize - margin;
                     int y = 32 - dotSize - margin;
-                    using (var outline = new Pen(Color.White, 2))
-                    {
-                        g.FillEllipse(Brushes.White, x - 1, y - 1, dotSize + 2, dotSize + 2);
-                    }
+                    g.FillEllipse(Brushes.White, x - 1, y - 1, dotSize + 2, dotSize + 2);
                     using (var brush = new SolidBrush(dotColor))
                     {
                         g.FillEllipse(brush, x, y, dotSize, dotSize);
