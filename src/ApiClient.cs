@@ -141,7 +141,7 @@ namespace OBSController
         {
             try
             {
-                var url = $"https://www.cydania.example/api/desktop/check_quota.php?email=" + 
+                var url = BASE_URL + "check_quota.php?email=" + 
                           Uri.EscapeDataString(email);
                 
                 var response = await httpClient.GetAsync(url);
@@ -229,7 +229,7 @@ namespace OBSController
                     }
                 }
                 
-                var url = $"https://www.cydania.example/api/desktop/send_feedback.php?email=" + 
+                var url = BASE_URL + "send_feedback.php?email=" + 
                           Uri.EscapeDataString(email ?? "");
                 
                 using var ctsFeedback = new CancellationTokenSource(TimeSpan.FromSeconds(60));

@@ -104,7 +104,7 @@ namespace OBSController
                                         model = "text-embedding-3-small",
                                         chunksProcessed = totalChunks,
                                         batchesProcessed = batchesProcessed,
-                                        batchSize = 100
+                                        batchSize = batchSize
                                     }
                                 ).ConfigureAwait(false);
                             }
@@ -194,7 +194,7 @@ namespace OBSController
                                 model = "text-embedding-3-small",
                                 chunksProcessed = totalChunks,
                                 batchesProcessed = batchesProcessed,
-                                batchSize = 100,
+                                batchSize = batchSize,
                                 embeddingsGenerated = results.Count
                             }
                         ).ConfigureAwait(false);

@@ -11,7 +11,7 @@ namespace OBSController
     public static class UpdateChecker
     {
         private const string VersionUrl = "https://updates.example/api/version.json";
-        private const string LocalVersion = "1.0.9";
+        private const string LocalVersion = AppVersion.Current;
         private static readonly string LogPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "cydania", "update_check.log");
@@ -28,8 +28,7 @@ namespace OBSController
 
         public static async Task CheckForUpdateAsync(Form parentForm)
         {
-            var localVersion = LocalVersion;
-            Log("démarrage — version locale : " + localVersion);
+            Log("démarrage — version locale : " + LocalVersion);
 
             try
             {
@@ -58,9 +57,9 @@ namespace OBSController
                 }
 
                 var latest = new Version(latestVersion);
-                Log($"comparaison : serveur={latestVersion} > local={localVersion} ? {latest > new Version(localVersion)}");
+                Log($"comparaison : serveur={latestVersion} > local={LocalVersion} ? {latest > new Version(LocalVersion)}");
 
-                if (latest > new Version(localVersion))
+                if (latest > new Version(LocalVersion))
                 {
                     string changelog = data["changelog"]?.ToString() ?? "";
 
