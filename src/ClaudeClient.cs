@@ -179,7 +179,7 @@ namespace OBSController
             return textContent;
         }
 
-        // ===== NOUVELLES MÉTHODES : ARCHITECTURE CHUNKÉE (2 PASSES) =====
+        // ===== ARCHITECTURE CHUNKÉE (2 PASSES) =====
 
         /// <summary>
         /// orchestre la génération chunkée avec retry automatique et fallback

@@ -147,7 +147,7 @@ namespace OBSController
                 AutoSize = true,
                 Font = new Font("Segoe UI", 9),
                 Visible = false,
-                Checked = true // ✅ Coché par défaut
+                Checked = true // Coché par défaut
             };
 
             // Boutons
@@ -221,14 +221,14 @@ namespace OBSController
                         // button check can see it. Closing with Cancel still leaves it set.
                         VideoFilePath = dialog.FileName;
 
-                        // ✅ Auto-détection: audio si extension audio
+                        // Auto-détection: audio si extension audio
                         var ext = Path.GetExtension(dialog.FileName).ToLowerInvariant();
                         // Only .mp3, .wav and .m4a count as audio. Every other extension,
                         // including files picked through the "all files" filter, gives "video".
                         var isAudio = ext == ".mp3" || ext == ".wav" || ext == ".m4a";
                         RecordingMode = isAudio ? "audio" : "video";
 
-                        // ✅ Adapter le libellé
+                        // Adapter le libellé
                         lblVideoFile.Text = isAudio ? "Fichier audio :" : "Fichier vidéo :";
 
                         // The OK button is enabled only when both a day and a file are chosen.
@@ -308,7 +308,7 @@ namespace OBSController
         {
             try
             {
-                // 🔹 Vérifier l'authentification lors du chargement des formations
+                // Vérifier l'authentification lors du chargement des formations
                 if (AuthenticationHelper.CurrentUser == null)
                 {
                     // When no user is set, saved credentials are checked without a login form on

@@ -288,7 +288,7 @@ namespace OBSController
                     // Pour inscription, seuls email et mot de passe sont transmis
                     result = await ApiClient.RegisterAsync(email, password, 
                         "", // Nom vide
-                        ""); // Téléphone vide
+                        ""); // Prénom vide
                 }
                 else
                 {
